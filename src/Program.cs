@@ -25,7 +25,7 @@ static class Program
         // The background pass is cancelled after 15 minutes so an automatic launch cannot hang.
         using var cancellation=new CancellationTokenSource(TimeSpan.FromMinutes(15));
         Runner.Run(State.Load<Settings>("settings.json"),State.LoadSecrets(),
-          background:true,startup:args.Contains("--startup"),cancel:cancellation.Token).GetAwaiter().GetResult();
+          forceApply:false,startup:args.Contains("--startup"),progress:null,ct:cancellation.Token).GetAwaiter().GetResult();
       }
       else
       {
