@@ -243,7 +243,7 @@ internal static class Runner
             State.Save(Activity, state);
 
             using var api = apiFactory?.Invoke() ?? new CosmosApi(settings.Site, secrets);
-            Wallpaper? wallpaper; string? privateIdToken = null;
+            Wallpaper? wallpaper; string? ownedDraftId = null;
             // A pending request must resume on the site that took it; the site is compared as
             // scheme and authority only.
             if (state.PendingRequest is not null && state.PendingSite != State.Origin(settings.Site).GetLeftPart(UriPartial.Authority))
@@ -367,7 +367,7 @@ internal static class Runner
                         // A draft owned by this account is downloaded privately using its ID.
                         // Anything else must already be published.
                         if (wallpaper.Status == "draft" && wallpaper.OwnerId == owner)
-                            privateIdToken = wallpaper.Id;
+                            ownedDraftId = wallpaper.Id;
                         else if (wallpaper.Status != "published")
                             throw new InvalidDataException("Your wallpaper is unavailable.");
                         break;
@@ -378,13 +378,13 @@ internal static class Runner
             }
 
             Status("Downloading wallpaper…");
-            var file = await api.Download(wallpaper, ct, privateIdToken);
+            var file = await api.Download(wallpaper, ct, ownedDraftId);
             // For a gallery image PendingRequest is null. That null is also copied to
             // LastGenerationRequest, which makes a later repeat refuse.
             var entry = WallpaperHistory.Add(state, file, wallpaper.Id,
                 State.Origin(settings.Site).GetLeftPart(UriPartial.Authority), state.PendingRequest,
                 wallpaper.Width, wallpaper.Height);
-            entry.PrivateWhenSaved = privateIdToken is not null;
+            entry.PrivateWhenSaved = ownedDraftId is not null;
             state.LastWallpaperId = wallpaper.Id;
             state.LastSite = State.Origin(settings.Site).GetLeftPart(UriPartial.Authority);
             state.LastGenerationRequest = state.PendingRequest;
@@ -414,7 +414,7 @@ internal static class Runner
                     throw new InvalidOperationException("Wallpaper saved in History, but Windows could not apply it. Open History to try applying it again.");
                 }
                 WallpaperHistory.MarkApplied(state, entry);
-                Status(privateIdToken is null
+                Status(ownedDraftId is null
                     ? "Wallpaper applied."
                     : "Wallpaper applied privately. Check publication status on the website.");
             }
