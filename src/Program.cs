@@ -3,8 +3,6 @@
  * --startup or --next run one background pass with no window, and anything else opens the settings
  * window under the app theme.
  */
-using System.Security.Cryptography;
-using System.Text.Json;
 namespace NorvaNo;
 static class Program
 {
