@@ -13,7 +13,7 @@ namespace NorvaNo;
 
 internal static class Runner
 {
-    private const string Activity = "activity.json";
+    internal const string Activity = "activity.json";
     private const string SubmissionStage = "Submitting the saved generation request…";
     private const string DeclinedStage = "Generation declined";
 

@@ -297,10 +297,10 @@ public partial class SettingsWindow : Window
     private static void MarkApplied(string file)
     {
         using var lockFile = Runner.Acquire();
-        var saved = State.Load<RunState>("activity.json");
+        var saved = State.Load<RunState>(Runner.Activity);
         if (saved.History.FirstOrDefault(entry => SameFile(entry.File, file)) is not { } entry) return;
         WallpaperHistory.MarkApplied(saved, entry);
-        State.Save("activity.json", saved);
+        State.Save(Runner.Activity, saved);
     }
 
     private static bool SameFile(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);

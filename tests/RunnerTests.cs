@@ -22,7 +22,7 @@ public sealed class RunnerTests : StateFolder
         .On($"GET /api/v1/jobs/{job}", new { id = job, state = "ready", wallpaperId = id });
 
     private static void SavePending(string? job, string site = Website.Site, string owner = "owner-1") =>
-        State.Save("activity.json", new RunState
+        State.Save(Runner.Activity, new RunState
         {
             PendingRequest = JsonSerializer.Serialize(new { provider = "openai", prompt = "saved", idempotencyKey = "key-1" }),
             PendingJob = job, PendingSite = site, PendingOwner = owner, Day = Today, SubmittedToday = 1
@@ -145,7 +145,7 @@ public sealed class RunnerTests : StateFolder
     public async Task Generation_is_refused_before_submitting_by_the_daily_limit_and_by_an_edge_trim()
     {
         Generation().Published(id);
-        State.Save("activity.json", new RunState { Day = Today, SubmittedToday = 5 });
+        State.Save(Runner.Activity, new RunState { Day = Today, SubmittedToday = 5 });
         var limited = await Assert.ThrowsAsync<InvalidOperationException>(() => Run(Generate(), Token()));
         Assert.StartsWith("Your PC's daily generation limit has been reached.", limited.Message);
 
@@ -230,7 +230,7 @@ public sealed class RunnerTests : StateFolder
     public void Settings_screen_repairs_a_legacy_storage_rejection_once()
     {
         const string stage = "Submitting the saved generation request…";
-        State.Save("activity.json", new RunState
+        State.Save(Runner.Activity, new RunState
         {
             PendingRequest = "{}", LastHttpStatus = 429, LastStage = stage, LastRequestId = "R1", SubmittedToday = 2,
             Status = stage + " " + Storage + " Support reference: R1"
@@ -243,7 +243,7 @@ public sealed class RunnerTests : StateFolder
         Assert.Equal(state.Status, Activity().Status);
         Assert.Equal(1, Runner.ReadActivityForSettings().SubmittedToday);
 
-        State.Save("activity.json", new RunState { PendingRequest = "{}", LastHttpStatus = 429, LastStage = stage, Status = stage + " Try again later." });
+        State.Save(Runner.Activity, new RunState { PendingRequest = "{}", LastHttpStatus = 429, LastStage = stage, Status = stage + " Try again later." });
         Assert.Equal("{}", Runner.ReadActivityForSettings().PendingRequest);
     }
 }

@@ -99,7 +99,7 @@ public abstract class StateFolder : IDisposable
         Runner.Run(settings, secrets, forceApply: false, startup, progress: null, CancellationToken.None,
             apiFactory: () => new CosmosApi(settings.Site, secrets, Web), applyWallpaper: Applied.Add);
 
-    internal static RunState Activity() => State.Load<RunState>("activity.json");
+    internal static RunState Activity() => State.Load<RunState>(Runner.Activity);
 
     public void Dispose()
     {
